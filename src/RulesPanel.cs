@@ -672,7 +672,7 @@ internal static class RulesPanel
         GUILayout.Label(ItemName(row.Kind) + (row.IsFuel ? "  (fuel)" : ""), PanelTheme.Key, GUILayout.Width(200f), GUILayout.Height(30f));
 
         GUI.enabled = _canWrite;
-        var onStyle = row.Mode == TakeMode.Off ? PanelTheme.Pill : PanelTheme.PillOn;
+        var onStyle = row.Mode == TakeMode.World ? PanelTheme.Pill : PanelTheme.PillOn;
         // Changes only the panel model. Nothing reaches the station until Save.
         if (GUILayout.Button(PanelModel.ModeText(row), onStyle, GUILayout.Width(150f), GUILayout.Height(24f)))
         {
