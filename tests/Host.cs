@@ -52,6 +52,13 @@ namespace PeldeBex.Stoker.Tests
             Engine.Step();
         }
 
+        /// <summary>Changes a setting in this machine's file while the game runs.</summary>
+        protected static void Set<T>(string section, string key, T value)
+        {
+            ((Plugin)BepInEx.Bootstrap.Chainloader.PluginInfos["com.garletor.peldebex.stoker"].Instance).Config.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<T> entry);
+            entry.Value = value;
+        }
+
         protected static bool Logged(string text) => ManualLogSource.Lines.Any(l => l.Contains(text));
 
         protected static bool Shows(string text) => Engine.Shown.Any(l => l.Contains(text));

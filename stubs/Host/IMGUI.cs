@@ -13,6 +13,7 @@ namespace UnityEngine
         public static Event current { get; internal set; }
         public EventType type;
         public KeyCode keyCode;
+        internal string Target;
         public void Use() { type = EventType.Used; }
     }
 

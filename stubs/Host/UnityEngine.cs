@@ -182,6 +182,7 @@ namespace UnityEngine
             while (Events.Count > 0)
             {
                 Event e = Events.Dequeue();
+                GUI.Clicked = e.Target;
                 Pass(now, e.type, e.keyCode);
             }
             Pass(now, EventType.Repaint, KeyCode.None);
@@ -206,8 +207,7 @@ namespace UnityEngine
         /// <summary>Clicks the button with this text in the next frame.</summary>
         public static void Click(string text)
         {
-            GUI.Clicked = text;
-            Events.Enqueue(new Event { type = EventType.MouseUp });
+            Events.Enqueue(new Event { type = EventType.MouseUp, Target = text });
         }
 
         /// <summary>Types this text into the named field in the next frame.</summary>
