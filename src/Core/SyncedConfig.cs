@@ -103,6 +103,8 @@ namespace PeldeBex.Core
                     _sentFor = net;
                     _localSent = local;
                 }
+                // Peers that left are forgotten.
+                _sent.IntersectWith(net.GetPeers());
                 foreach (ZNetPeer peer in net.GetPeers())
                 {
                     if (peer.IsReady() && _sent.Add(peer))

@@ -96,7 +96,8 @@ namespace PeldeBex.Core
             private static bool Prefix(ZNet __instance, ZRpc rpc)
             {
                 ZNetPeer peer = __instance.GetPeer(rpc);
-                if (!__instance.IsServer() || peer == null || Matched.Contains(peer))
+                // A matched peer is let in once; the set keeps only peers still in the handshake.
+                if (!__instance.IsServer() || peer == null || Matched.Remove(peer))
                 {
                     return true;
                 }
