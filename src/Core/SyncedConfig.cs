@@ -94,14 +94,22 @@ namespace PeldeBex.Core
         public void Tick(float time)
         {
             ZNet net = ZNet.instance;
+            if (_server != null && !Following)
+            {
+                // The session this client followed is over: back to its own file.
+                _server = null;
+                _entries.ForEach(e => e.Drop());
+            }
+
+            // One snapshot a frame: on a server the values in use are its own file's.
+            string seen = Snapshot(e => e.Text);
             if (net != null && net.IsServer())
             {
-                string local = Snapshot(e => e.LocalText);
-                if (_sentFor != net || local != _localSent)
+                if (_sentFor != net || seen != _localSent)
                 {
                     _sent.Clear();
                     _sentFor = net;
-                    _localSent = local;
+                    _localSent = seen;
                 }
                 // Peers that left are forgotten.
                 _sent.IntersectWith(net.GetPeers());
@@ -113,14 +121,7 @@ namespace PeldeBex.Core
                     }
                 }
             }
-            else if (_server != null && !Following)
-            {
-                // The session this client followed is over: back to its own file.
-                _server = null;
-                _entries.ForEach(e => e.Drop());
-            }
 
-            string seen = Snapshot(e => e.Text);
             if (_seen != null && seen != _seen)
             {
                 Changed?.Invoke();
