@@ -544,6 +544,8 @@ namespace PeldeBex.Stoker
             CarryOver(station);
             if (!IsAuto(station))
             {
+                // Forgotten while off, so a switch-on starts the clock again.
+                LastTick.Remove(piece);
                 return;
             }
             float now = Time.time;

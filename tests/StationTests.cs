@@ -73,6 +73,13 @@ namespace PeldeBex.Stoker.Tests
             Assert.Equal(1f, smelter.GetFuel());
             Assert.Equal((4, 4), (Count(near, "CopperOre"), Count(near, "Coal")));
             Assert.Equal((5, 5), (Count(busy, "CopperOre"), Count(next, "Coal")));
+
+            // Switched off and on again, it waits a whole tick before it takes more.
+            AltUse(smelter);
+            Engine.Run(20f);
+            AltUse(smelter);
+            Engine.Run(4f);
+            Assert.Equal(1, smelter.GetQueueSize());
         }
 
         [Fact]
