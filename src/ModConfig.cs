@@ -72,12 +72,11 @@ namespace PeldeBex.Stoker
                 "Item prefab names, separated by commas, that a station never takes by itself. " +
                 "A station's own Allow rule can let it take one anyway. Feeding by hand is never affected.");
 
-            // The upper bound 100000 matches the largest amount the rules panel accepts in
-            // PanelModel.Amount.
+            // The upper bound is the largest amount the rules panel accepts in PanelModel.Amount.
             KeepInChest = synced.Bind("Automation", "KeepInChest", 0,
                 "A station never takes a kind by itself when that would leave fewer than this many " +
                 "of it in its containers. Used for every kind that Keep does not list.",
-                new AcceptableValueRange<int>(0, 100000));
+                new AcceptableValueRange<int>(0, RuleText.MaxAmount));
 
             Keep = synced.Bind("Automation", "Keep", "",
                 "Per kind reserves as prefab:amount pairs separated by commas, for example " +

@@ -64,16 +64,13 @@ namespace PeldeBex.Stoker
 
     /// <summary>
     /// One output row. Stop is the station's own limit as text, or "" when world decides.
-    /// WorldStop is the world's limit for that item, or -1 when there is none.
+    /// WorldStop is the world's limit for that item, or RuleResolver.NoStop when there is none.
     /// </summary>
     internal sealed class MakeRow
     {
         public string Kind;
         public string Stop = "";
-        /// <summary>
-        /// -1 is the same value as RuleResolver.NoStop.
-        /// </summary>
-        public int WorldStop = -1;
+        public int WorldStop = RuleResolver.NoStop;
     }
 
     internal sealed class PanelState
@@ -226,7 +223,7 @@ namespace PeldeBex.Stoker
 
         public static string StopHint(MakeRow row)
         {
-            // Build fills WorldStop from StopFor, which clamps to zero or more. So -1 can only
+            // Build fills WorldStop from StopFor, which clamps to zero or more. So NoStop can only
             // mean there is no limit.
             return row.WorldStop == RuleResolver.NoStop
                 ? "world: no limit"
@@ -262,9 +259,8 @@ namespace PeldeBex.Stoker
                 // must go by the return value.
                 if (!Amount(row.Keep, out value, out set))
                 {
-                    // 100000 is the same top as the KeepInChest range in ModConfig.
                     error = "Keep for " + row.Kind + " must be a whole number from 0 to "
-                        + 100000 + ".";
+                        + RuleText.MaxAmount + ".";
                     return false;
                 }
                 if (set)
@@ -278,7 +274,7 @@ namespace PeldeBex.Stoker
                 if (!Amount(row.Stop, out value, out set))
                 {
                     error = "Stop at for " + row.Kind + " must be a whole number from 0 to "
-                        + 100000 + ".";
+                        + RuleText.MaxAmount + ".";
                     return false;
                 }
                 if (set)
@@ -306,7 +302,7 @@ namespace PeldeBex.Stoker
 
         /// <summary>
         /// True for an empty field (the value is left unset) and for a whole number from 0 to
-        /// 100000. Everything else is false.
+        /// RuleText.MaxAmount. Everything else is false.
         /// </summary>
         private static bool Amount(string text, out int value, out bool set)
         {
@@ -323,7 +319,7 @@ namespace PeldeBex.Stoker
             // NumberStyles.None allows digits only. "-1", "+5" and "1,000" fail, "007" reads as 7,
             // and a number too big for int fails the parse.
             if (!int.TryParse(trimmed, NumberStyles.None, CultureInfo.InvariantCulture, out value)
-                || value < 0 || value > 100000)
+                || value < 0 || value > RuleText.MaxAmount)
             {
                 return false;
             }

@@ -1039,8 +1039,7 @@ namespace PeldeBex.Stoker
             {
                 string output = station.OutputOf(kind);
                 int stop = RuleResolver.StopFor(output, world, own, stationRules);
-                // -1 means no stop is set for this output.
-                if (stop != -1)
+                if (stop != RuleResolver.NoStop)
                 {
                     int held = AutomationPlanner.Total(sources, output) + station.QueuedOutput(output);
                     if (RuleResolver.StopReached(held, stop))
