@@ -228,8 +228,7 @@ namespace PeldeBex.Stoker
         {
             try
             {
-                // 1 is the value of Protocol; the sender and both handlers must change together.
-                if (pkg.ReadByte() != 1)
+                if (pkg.ReadByte() != Protocol)
                 {
                     Log.Warning("Ignored an auto feed request with an unknown protocol version.");
                     return;
@@ -375,7 +374,7 @@ namespace PeldeBex.Stoker
         {
             try
             {
-                if (pkg.ReadByte() != 1)
+                if (pkg.ReadByte() != Protocol)
                 {
                     Log.Warning("Ignored a station rules request with an unknown protocol version.");
                     return;
