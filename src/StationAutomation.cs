@@ -206,7 +206,7 @@ namespace PeldeBex.Stoker
 
         private static void Tell(Player player, bool on)
         {
-            if (player != null) player.Message(MessageHud.MessageType.Center, on ? OnText : OffText, 0, (Sprite)null);
+            if (player != null) player.Message(MessageHud.MessageType.Center, on ? OnText : OffText, 0, null);
         }
 
         public static void Register()
