@@ -722,7 +722,7 @@ internal static class RulesPanel
         if (next.Length == 0 && !focused && Event.current.type == EventType.Repaint)
         {
             var box = GUILayoutUtility.GetLastRect();
-            GUI.Label(new Rect(box.x + 10f, box.y, box.width - 14f, box.height), hint, PanelTheme.Muted_);
+            GUI.Label(new Rect(box.x + 10f, box.y, box.width - 14f, box.height), hint, PanelTheme.MutedText);
         }
 
         // Everything that is not a digit is removed before the text is returned.
